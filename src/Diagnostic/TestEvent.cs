@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Threading;
+using NativeLoader;
 
 namespace Diagnostic
 {
@@ -12,11 +13,12 @@ namespace Diagnostic
         private bool cancelFlag;
 
         /// <summary>
-        /// Opens the fan controller and returns whether it opened.
+        /// Loads the fan controller once per AppDomain, closing it at unload; a failed load throws.
         /// </summary>
         public bool TestSetup()
         {
-            return FanController.Open();
+            ModuleLoader.Load(FanController.Open, (source, arguments) => FanController.Close());
+            return true;
         }
 
         /// <summary>
