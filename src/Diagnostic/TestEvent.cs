@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using NativeLoader;
@@ -27,7 +28,7 @@ namespace Diagnostic
         /// </summary>
         public unsafe bool RunTest(int testId, byte* devMnemonic, int flags)
         {
-            string mnemonic = Marshal.PtrToStringAnsi((System.IntPtr)devMnemonic);
+            string mnemonic = Marshal.PtrToStringAnsi((IntPtr)devMnemonic);
 
             FanController.SetDuty(mnemonic, 50);
             if (!Wait())

@@ -11,6 +11,11 @@ namespace FanDiag.Tests
 {
     public class DiagWrapperTests
     {
+        /// <summary>
+        /// The board in every folder: the module loads once per AppDomain, so it reads only the first.
+        /// </summary>
+        internal const string Board = "FAN0=4800\nFAN1=0\n";
+
         internal const string Configuration = "<Fans>"
             + "<Device><FanName>CPU Fan</FanName><DeviceMnemonic>FAN0</DeviceMnemonic><Commodity>Fan</Commodity></Device>"
             + "<Device><FanName>Stalled Fan</FanName><DeviceMnemonic>FAN1</DeviceMnemonic><Commodity>Fan</Commodity></Device>"
@@ -35,7 +40,7 @@ namespace FanDiag.Tests
 
         static DiagWrapper Configured()
         {
-            EnterFolder("FAN0=4800\nFAN1=0\n", Configuration);
+            EnterFolder(Board, Configuration);
             DiagWrapper wrapper = new DiagWrapper();
             wrapper.GetConfiguration();
             return wrapper;
@@ -44,7 +49,7 @@ namespace FanDiag.Tests
         [Fact]
         public void GetConfigurationReturnsALinePerFan()
         {
-            EnterFolder("FAN0=4800\nFAN1=0\n", Configuration);
+            EnterFolder(Board, Configuration);
             using (DiagWrapper wrapper = new DiagWrapper())
                 Assert.Equal("CPU Fan,CPU Fan,Fan\nStalled Fan,Stalled Fan,Fan\nMissing Fan,Missing Fan,Fan\n", wrapper.GetConfiguration());
         }
@@ -52,7 +57,7 @@ namespace FanDiag.Tests
         [Fact]
         public void GetConfigurationWithoutConfigurationFileIsEmpty()
         {
-            EnterFolder("FAN0=4800\nFAN1=0\n", null);
+            EnterFolder(Board, null);
             using (DiagWrapper wrapper = new DiagWrapper())
                 Assert.Equal("", wrapper.GetConfiguration());
         }

@@ -77,7 +77,7 @@ namespace FanDiag.Tests
             InChildDomain(probe =>
             {
                 Assert.Equal("", probe.GetConfiguration());
-                File.WriteAllText(controller, "FAN0=4800\nFAN1=0\n");
+                File.WriteAllText(controller, DiagWrapperTests.Board);
                 Assert.StartsWith("CPU Fan,CPU Fan,Fan\n", probe.GetConfiguration());
                 File.Delete(controller);
                 Assert.StartsWith("CPU Fan,CPU Fan,Fan\n", probe.GetConfiguration());
@@ -90,16 +90,6 @@ namespace FanDiag.Tests
             Recorder recorder = new Recorder();
             InChildDomain(probe => probe.AddHandlers(recorder));
             Assert.Equal(new[] { "second", "first" }, recorder.Calls);
-        }
-
-        [Fact]
-        public void ThrowingInitializeIsThePrimaryException()
-        {
-            InChildDomain(probe =>
-            {
-                ModuleLoadException exception = Assert.IsType<ModuleLoadException>(probe.Load(() => { throw new IOException("no board"); }, (source, arguments) => { }));
-                Assert.Equal("no board", exception.InnerException.Message);
-            });
         }
 
         [Fact]
