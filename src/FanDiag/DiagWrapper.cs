@@ -210,7 +210,7 @@ namespace FanDiag
         /// </summary>
         public unsafe string GetConfiguration()
         {
-            string restults = "";
+            string results = "";
             bool PassFail = false;
 
             mut.WaitOne();
@@ -224,7 +224,7 @@ namespace FanDiag
                 // Released here because the return skips the later ReleaseMutex.
                 mut.ReleaseMutex();
                 Console.WriteLine(ex.Message);
-                return restults;
+                return results;
             }
             mut.ReleaseMutex();
 
@@ -239,7 +239,7 @@ namespace FanDiag
                 {
                     Console.WriteLine(ex.Message);
                     GC.KeepAlive(this);
-                    return restults;
+                    return results;
                 }
                 // A read or XML parse error here is not caught and propagates to the caller.
                 string txt = sr.ReadToEnd();
@@ -255,14 +255,14 @@ namespace FanDiag
                     string devMnemonic = Convert.ToString(nodeList[i].SelectSingleNode("DeviceMnemonic").InnerText);
                     FanIds[fanName] = devMnemonic;
                     // The name goes in twice, filling two columns of the output line.
-                    restults += fanName + ",";                //Fan Name
-                    restults += fanName + ",";                //Fan Name
-                    restults += Convert.ToString(nodeList[i].SelectSingleNode("Commodity").InnerText) + "\n";
+                    results += fanName + ",";                //Fan Name
+                    results += fanName + ",";                //Fan Name
+                    results += Convert.ToString(nodeList[i].SelectSingleNode("Commodity").InnerText) + "\n";
 
                 }
             }
             GC.KeepAlive(this);
-            return restults;
+            return results;
         }
 
         public unsafe void SetCancelFlag([MarshalAs(UnmanagedType.U1)] Boolean cancel)
