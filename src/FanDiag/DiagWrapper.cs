@@ -54,7 +54,7 @@ namespace FanDiag
             Marshal.FreeHGlobal((IntPtr)FanTest);
             FanTest = null;
             if (mut != null)
-                ((System.IDisposable)mut).Dispose();
+                mut.Dispose();
             GC.KeepAlive(this);
         }
 
@@ -131,9 +131,7 @@ namespace FanDiag
             mut.WaitOne();
             try
             {//Run the actual fan test
-                // The native bool is reduced to 1 or 0 and then read back as a managed bool.
-                byte RTRN_tem = (FanTest->RunTest(testId, unsafeString, 0)) ? (byte)1 : (byte)0;
-                RtrnValue = RTRN_tem != (byte)0;
+                RtrnValue = FanTest->RunTest(testId, unsafeString, 0);
             }
             catch (Exception ex)
             {
@@ -216,8 +214,7 @@ namespace FanDiag
             mut.WaitOne();
             try
             {
-                byte RTRN_tem = (FanTest->TestSetup()) ? (byte)1 : (byte)0;
-                PassFail = RTRN_tem != (byte)0;
+                PassFail = FanTest->TestSetup();
             }
             catch (Exception ex)
             {
@@ -251,13 +248,13 @@ namespace FanDiag
                 {
                     // Each Device element must have FanName, DeviceMnemonic and Commodity
                     // children; a missing child throws NullReferenceException.
-                    string fanName = Convert.ToString(nodeList[i].SelectSingleNode("FanName").InnerText);
-                    string devMnemonic = Convert.ToString(nodeList[i].SelectSingleNode("DeviceMnemonic").InnerText);
+                    string fanName = nodeList[i].SelectSingleNode("FanName").InnerText;
+                    string devMnemonic = nodeList[i].SelectSingleNode("DeviceMnemonic").InnerText;
                     FanIds[fanName] = devMnemonic;
                     // The name goes in twice, filling two columns of the output line.
                     results += fanName + ",";                //Fan Name
                     results += fanName + ",";                //Fan Name
-                    results += Convert.ToString(nodeList[i].SelectSingleNode("Commodity").InnerText) + "\n";
+                    results += nodeList[i].SelectSingleNode("Commodity").InnerText + "\n";
 
                 }
             }
