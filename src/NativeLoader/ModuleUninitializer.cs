@@ -15,20 +15,20 @@ namespace NativeLoader
 		[SecuritySafeCritical]
 		internal void AddHandler(EventHandler handler)
 		{
-			bool flag = false;
+			bool lockTaken = false;
 			// Marks a constrained region so the finally that releases the lock is prepared before
 			// the try runs.
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
-				Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+				Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
 				// Prepares the handler ahead of time so it can run during shutdown.
 				RuntimeHelpers.PrepareDelegate(handler);
 				base.Push(handler);
 			}
 			finally
 			{
-				if (flag)
+				if (lockTaken)
 				{
 					Monitor.Exit(ModuleUninitializer.@lock);
 				}
@@ -44,22 +44,22 @@ namespace NativeLoader
 		[SecuritySafeCritical]
 		private ModuleUninitializer()
 		{
-			EventHandler value = new EventHandler(this.SingletonDomainUnload);
+			EventHandler handler = new EventHandler(this.SingletonDomainUnload);
 			// Subscribes to both events, so the handlers may run twice; they must tolerate a
 			// repeat call.
-			AppDomain.CurrentDomain.DomainUnload += value;
-			AppDomain.CurrentDomain.ProcessExit += value;
+			AppDomain.CurrentDomain.DomainUnload += handler;
+			AppDomain.CurrentDomain.ProcessExit += handler;
 		}
 
 		[SecurityCritical]
 		[PrePrepareMethod]
 		private void SingletonDomainUnload(object source, EventArgs arguments)
 		{
-			bool flag = false;
+			bool lockTaken = false;
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
-				Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+				Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
 				// Enumerating a Stack visits the most recently added handler first, so cleanup
 				// runs in reverse order of registration.
 				foreach (EventHandler eventHandler in this)
@@ -69,7 +69,7 @@ namespace NativeLoader
 			}
 			finally
 			{
-				if (flag)
+				if (lockTaken)
 				{
 					Monitor.Exit(ModuleUninitializer.@lock);
 				}
