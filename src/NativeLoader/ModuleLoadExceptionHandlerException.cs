@@ -42,13 +42,11 @@ namespace NativeLoader
 		/// </summary>
 		public override string ToString()
 		{
-			return string.Format(formatString, new object[]
-			{
+			return string.Format(formatString,
 				base.GetType(),
 				(this.Message != null) ? this.Message : string.Empty,
 				(this.InnerException != null) ? this.InnerException.ToString() : string.Empty,
-				(this.NestedException != null) ? this.NestedException.ToString() : string.Empty
-			});
+				(this.NestedException != null) ? this.NestedException.ToString() : string.Empty);
 		}
 
 		[SecurityCritical]
